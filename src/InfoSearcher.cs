@@ -197,7 +197,7 @@ namespace SolraVio
 
             // Fires once after Timeout milliseconds and never repeats (period -1). If the task is
             // still running, it cancels the current token source and raises the timeout event. The
-            // Timer is held only by this local, so it may be collected before it fires.
+            // Timer is its own state, so it is held until it fires.
             var timeout = new Timer((o) =>
             {
                 if (!T.IsCompleted)
@@ -205,7 +205,8 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void FindAlbums()
@@ -238,7 +239,8 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void FindArtists()
@@ -268,14 +270,13 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void FindTracksInAlbum(Album Al)
         {
-
-            // This reuses the current token source instead of creating a new one. After any Stop
-            // or timeout, the task is created already cancelled and no events are raised.
+            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
@@ -305,11 +306,13 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void FindArtistAlbums(Artist a)
         {
+            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
@@ -337,11 +340,13 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void FindArtistTracks(Artist a)
         {
+            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
@@ -366,11 +371,13 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void FindSimilarTrack(Track track,int maxcount)
         {
+            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
             var T = Task.Factory.StartNew(() =>
             {
                 // This call has no try/catch, so an exception stays inside the task and no event
@@ -385,7 +392,8 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            },null,Timeout,-1);
+            });
+            t.Change(Timeout, -1);
         }
 
         public void GetArtistAdditionInfo(Artist Artist)
@@ -405,11 +413,13 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         public void GetAlbumAdditionInfo(Album Album)
         {
+            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
             var T = Task.Factory.StartNew(() =>
             {
                 Connector.GetAlbumAdditionInfo(Album);
@@ -423,7 +433,8 @@ namespace SolraVio
                     Stop();
                     OnTimeout();
                 }
-            }, null, Timeout, -1);
+            });
+            timeout.Change(Timeout, -1);
         }
 
         /// <summary>

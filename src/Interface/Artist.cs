@@ -1,0 +1,8 @@
+namespace SolraVio.Interface
+{
+    public class Artist
+    {
+        public string Name { get; set; }
+        public string Genre { get; set; }
+    }
+}

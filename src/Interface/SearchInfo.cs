@@ -1,0 +1,7 @@
+namespace SolraVio.Interface
+{
+    public class SearchInfo
+    {
+        public string Query { get; set; }
+    }
+}
