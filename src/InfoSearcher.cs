@@ -175,7 +175,7 @@ namespace SolraVio
             // A fresh source is needed for each search, because one that has already been
             // cancelled would cancel every later task at once. The connector must then be given
             // the new token, or it would keep watching the old one.
-            CancellationTokenSource = new CancellationTokenSource();
+            var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = CancellationTokenSource.Token;
             var T = Task.Factory.StartNew(() =>
             {
@@ -196,13 +196,13 @@ namespace SolraVio
             }, CancellationTokenSource.Token);
 
             // Fires once after Timeout milliseconds and never repeats (period -1). If the task is
-            // still running, it cancels the current token source and raises the timeout event. The
+            // still running, it cancels this search's token source and raises the timeout event. The
             // Timer is its own state, so it is held until it fires.
             var timeout = new Timer((o) =>
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -211,7 +211,7 @@ namespace SolraVio
 
         public void FindAlbums()
         {
-            CancellationTokenSource = new CancellationTokenSource();
+            var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = CancellationTokenSource.Token;
 
             var T = Task.Factory.StartNew(() =>
@@ -236,7 +236,7 @@ namespace SolraVio
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -245,7 +245,7 @@ namespace SolraVio
 
         public void FindArtists()
         {
-            CancellationTokenSource = new CancellationTokenSource();
+            var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = CancellationTokenSource.Token;
             var T = Task.Factory.StartNew(() =>
             {
@@ -267,7 +267,7 @@ namespace SolraVio
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -276,7 +276,8 @@ namespace SolraVio
 
         public void FindTracksInAlbum(Album Al)
         {
-            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
+            var source = CancellationTokenSource = new CancellationTokenSource();
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
@@ -303,7 +304,7 @@ namespace SolraVio
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -312,7 +313,8 @@ namespace SolraVio
 
         public void FindArtistAlbums(Artist a)
         {
-            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
+            var source = CancellationTokenSource = new CancellationTokenSource();
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
@@ -337,7 +339,7 @@ namespace SolraVio
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -346,7 +348,8 @@ namespace SolraVio
 
         public void FindArtistTracks(Artist a)
         {
-            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
+            var source = CancellationTokenSource = new CancellationTokenSource();
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
@@ -368,7 +371,7 @@ namespace SolraVio
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -377,19 +380,26 @@ namespace SolraVio
 
         public void FindSimilarTrack(Track track,int maxcount)
         {
-            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
+            var source = CancellationTokenSource = new CancellationTokenSource();
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
-                // This call has no try/catch, so an exception stays inside the task and no event
-                // reports it. No finished event is raised either.
-                Connector.FindSimularTracks(track,maxcount, OnTrackFound);
+                try
+                {
+                    Connector.FindSimularTracks(track,maxcount, OnTrackFound);
+                    OnSearchFinishedEvent();
+                }
+                catch (Exception e)
+                {
+                    OnErrorOccuredEvent(new InfoSearcherErrorEventArgs(e));
+                }
             },CancellationTokenSource.Token);
 
             var t = new Timer((o) =>
             {
                 if(!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -398,19 +408,28 @@ namespace SolraVio
 
         public void GetArtistAdditionInfo(Artist Artist)
         {
+            var source = CancellationTokenSource = new CancellationTokenSource();
+            Connector.Token = source.Token;
             // No token is passed here, so the task still starts after a Stop. Stop only affects
             // work that checks Connector.Token.
             var T = Task.Factory.StartNew(() =>
             {
-                Connector.GetArtistAdditionInfo(Artist);
-                OnArtistFound(Artist);
+                try
+                {
+                    Connector.GetArtistAdditionInfo(Artist);
+                    OnArtistFound(Artist);
+                }
+                catch (Exception e)
+                {
+                    OnErrorOccuredEvent(new InfoSearcherErrorEventArgs(e));
+                }
             });
 
             var timeout = new Timer((o) =>
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });
@@ -419,18 +438,26 @@ namespace SolraVio
 
         public void GetAlbumAdditionInfo(Album Album)
         {
-            Connector.Token = (CancellationTokenSource = new CancellationTokenSource()).Token;
+            var source = CancellationTokenSource = new CancellationTokenSource();
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
-                Connector.GetAlbumAdditionInfo(Album);
-                OnAlbumFound(Album);
+                try
+                {
+                    Connector.GetAlbumAdditionInfo(Album);
+                    OnAlbumFound(Album);
+                }
+                catch (Exception e)
+                {
+                    OnErrorOccuredEvent(new InfoSearcherErrorEventArgs(e));
+                }
             }, CancellationTokenSource.Token);
 
             var timeout = new Timer((o) =>
             {
                 if (!T.IsCompleted)
                 {
-                    Stop();
+                    source.Cancel();
                     OnTimeout();
                 }
             });

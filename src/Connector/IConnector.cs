@@ -25,10 +25,10 @@ namespace SolraVio.Connector
         public IList Entries { get; set; }
         public int TotalNumber { get; set; }
 
-        public void Fill(IList entries)
+        public void Fill(IList entries, int? total = null)
         {
             Entries = entries;
-            TotalNumber = entries.Count;
+            TotalNumber = total ?? entries.Count;
         }
     }
 }

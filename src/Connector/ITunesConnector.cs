@@ -72,8 +72,7 @@ namespace SolraVio.Connector
         public void FindArtistAlbums(Artist artist, ConnectorResult result)
         {
             var albums = ByArtist(artist.Name, "album", artist.Name).Select(ToAlbum).ToList();
-            result.Entries = albums.Count == 0 ? null : albums;
-            result.TotalNumber = albums.Count;
+            result.Fill(albums.Count == 0 ? null : albums, albums.Count);
         }
 
         public void FindArtistTracks(Artist artist, ConnectorResult result)

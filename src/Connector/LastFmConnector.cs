@@ -30,7 +30,7 @@ namespace SolraVio.Connector
             return answer;
         }
 
-        // "artist" is a name in the searches and in album.getInfo's album, an object elsewhere.
+        // "artist" is a name in some answers and an object in others.
         static Track ToTrack(JToken track)
         {
             return new Track { Title = (string)track["name"], Artist = (string)(track.SelectToken("artist.name") ?? track["artist"]) };
@@ -55,15 +55,13 @@ namespace SolraVio.Connector
         public void FindAlbums(ConnectorResult result)
         {
             var results = Call("album.search", "album", Info.Query)["results"];
-            result.Entries = results["albummatches"]["album"].Select(ToAlbum).ToList();
-            result.TotalNumber = (int)results["opensearch:totalResults"];
+            result.Fill(results["albummatches"]["album"].Select(ToAlbum).ToList(), (int)results["opensearch:totalResults"]);
         }
 
         public void FindArtists(ConnectorResult result)
         {
             var results = Call("artist.search", "artist", Info.Query)["results"];
-            result.Entries = results["artistmatches"]["artist"].Select(a => new Artist { Name = (string)a["name"] }).ToList();
-            result.TotalNumber = (int)results["opensearch:totalResults"];
+            result.Fill(results["artistmatches"]["artist"].Select(a => new Artist { Name = (string)a["name"] }).ToList(), (int)results["opensearch:totalResults"]);
         }
 
         public void FindTracksInAlbum(Album album, ConnectorResult result)
@@ -77,15 +75,13 @@ namespace SolraVio.Connector
         {
             var top = Call("artist.getTopAlbums", "artist", artist.Name)["topalbums"];
             var albums = top["album"].Select(ToAlbum).ToList();
-            result.Entries = albums.Count == 0 ? null : albums;
-            result.TotalNumber = (int)top["@attr"]["total"];
+            result.Fill(albums.Count == 0 ? null : albums, (int)top["@attr"]["total"]);
         }
 
         public void FindArtistTracks(Artist artist, ConnectorResult result)
         {
             var top = Call("artist.getTopTracks", "artist", artist.Name)["toptracks"];
-            result.Entries = top["track"].Select(ToTrack).ToList();
-            result.TotalNumber = (int)top["@attr"]["total"];
+            result.Fill(top["track"].Select(ToTrack).ToList(), (int)top["@attr"]["total"]);
         }
 
         public void FindSimularTracks(Track track, int maxCount, Action<Track> trackFound)

@@ -82,8 +82,7 @@ namespace SolraVio.Connector
         public void FindArtistAlbums(Artist artist, ConnectorResult result)
         {
             var albums = Albums(t => t.Artist == artist.Name);
-            result.Entries = albums.Count == 0 ? null : albums;
-            result.TotalNumber = albums.Count;
+            result.Fill(albums.Count == 0 ? null : albums, albums.Count);
         }
 
         public void FindArtistTracks(Artist artist, ConnectorResult result)

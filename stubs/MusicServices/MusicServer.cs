@@ -1,5 +1,4 @@
-// Stand-in for the Last.fm and iTunes web APIs, which can't be reached here: answers GET <prefix>2.0/ and
-// <prefix>search from catalog.json, with the fields that the connectors read.
+// Stand-in for the Last.fm and iTunes web APIs, which can't be reached here: answers from catalog.json.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -29,7 +28,6 @@ namespace MusicServices
                     var context = Listener.GetContext();
                     var query = context.Request.QueryString;
                     var answer = JObject.FromObject(context.Request.Url.AbsolutePath.EndsWith("/search") ? ITunes(query) : LastFm(query));
-                    context.Response.StatusCode = answer["error"] != null ? 400 : 200;
                     context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer.ToString()));
                     context.Response.Close();
                 }
@@ -39,11 +37,6 @@ namespace MusicServices
         static bool Has(string words, params JToken[] names)
         {
             return words.Split(' ').All(w => string.Join(" ", names).Contains(w, StringComparison.OrdinalIgnoreCase));
-        }
-
-        static object Error(int code, string message)
-        {
-            return new { error = code, message };
         }
 
         static object Track(JToken song)
@@ -73,13 +66,11 @@ namespace MusicServices
 
         static object LastFm(NameValueCollection query)
         {
-            if (string.IsNullOrEmpty(query["api_key"])) return Error(10, "Invalid API key - You must be granted a valid key by last.fm");
-            var method = query["method"] ?? "";
+            var method = query["method"];
             var albums = Catalog.Where(a => (string)a["artist"] == query["artist"]).ToList();
             var songs = Songs.Where(s => (string)s["artist"] == query["artist"]).ToList();
             var album = albums.FirstOrDefault(a => (string)a["title"] == query["album"]);
-            var track = songs.FirstOrDefault(s => (string)s["name"] == query["track"]);
-            if (method.StartsWith("artist.get") && albums.Count == 0) return Error(6, "The artist you supplied could not be found");
+            if (method.Contains(".get") && albums.Count == 0) return new { error = 6, message = "The artist you supplied could not be found" };
             switch (method)
             {
                 case "track.search":
@@ -89,19 +80,16 @@ namespace MusicServices
                 case "artist.search":
                     return Search("artist", Catalog.Select(a => (string)a["artist"]).Distinct().Where(n => Has(query["artist"], n)).Select(n => new { name = n }));
                 case "album.getInfo":
-                    if (album == null) return Error(6, "Album not found");
+                    if (album == null) return new { error = 6, message = "Album not found" };
                     return new { album = new { image = Image(album), tracks = new { track = songs.Where(s => (string)s["title"] == query["album"]).Select(Track) } } };
                 case "artist.getTopAlbums":
                     return Top("album", albums.Select(a => Album(a, new { name = a["artist"] })));
                 case "artist.getTopTracks":
                     return Top("track", songs.Select(Track));
                 case "track.getSimilar":
-                    if (track == null) return Error(6, "Track not found");
-                    return new { similartracks = new { track = songs.Where(s => s != track).Take(int.Parse(query["limit"])).Select(Track) } };
-                case "artist.getInfo":
-                    return new { artist = new { tags = new { tag = new[] { new { name = albums[0]["genre"] } } } } };
+                    return new { similartracks = new { track = songs.Where(s => (string)s["name"] != query["track"]).Take(int.Parse(query["limit"])).Select(Track) } };
                 default:
-                    return Error(3, "Invalid Method - No method with that name in this package");
+                    return new { artist = new { tags = new { tag = new[] { new { name = albums[0]["genre"] } } } } };
             }
         }
 

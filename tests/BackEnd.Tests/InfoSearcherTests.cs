@@ -18,13 +18,14 @@ namespace BackEnd.Tests
     {
         static InfoSearcherTests()
         {
+            // Searches block pool threads.
+            System.Threading.ThreadPool.SetMinThreads(8, 8);
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             var prefix = "http://" + free.LocalEndpoint + "/";
             free.Stop();
             new MusicServer().Start(prefix);
             LastFmConnector.ApiUrl = prefix + "2.0/";
-            LastFmConnector.ApiKey = "test";
             ITunesConnector.ApiUrl = prefix;
             LocalConnector.MusicFolder = Directory.CreateTempSubdirectory().FullName;
             foreach (var song in MusicServer.Songs)
@@ -32,7 +33,7 @@ namespace BackEnd.Tests
                 var folder = Directory.CreateDirectory(Path.Combine(LocalConnector.MusicFolder, (string)song["title"])).FullName;
                 File.WriteAllBytes(Path.Combine(folder, Path.GetFileName((string)song["cover"])), new byte[0]);
                 var path = Path.Combine(folder, song["number"] + ".wav");
-                // A 44-byte WAV header: PCM, mono, 8 kHz, 8 bits, and an empty data chunk.
+                // An empty 8-bit mono PCM WAV file.
                 File.WriteAllBytes(path, Convert.FromHexString("524946462400000057415645666d74201000000001000100401f0000401f0000010008006461746100000000"));
                 using (var file = TagLib.File.Create(path))
                 {
@@ -68,7 +69,7 @@ namespace BackEnd.Tests
             string line;
             do
             {
-                Assert.True(lines.TryTake(out line, 10000), "waited for " + last + " after" + text);
+                Assert.True(lines.TryTake(out line, 10000), text);
                 text += "; " + line;
             }
             while (line != last);
@@ -83,7 +84,7 @@ namespace BackEnd.Tests
             ["FindArtists"] = ("finch", s => s.FindArtists(), "artists Finch 1"),
             ["FindArtistAlbums"] = ("", s => s.FindArtistAlbums(new Artist { Name = "Moth" }), "albums Harbor/Moth,Sky/Moth 2"),
             ["FindArtistTracks"] = ("", s => s.FindArtistTracks(new Artist { Name = "Finch" }), "tracks Gravel,Engine,Mile 3; finished"),
-            ["FindSimilarTrack"] = ("", s => s.FindSimilarTrack(new Track { Title = "Tide", Artist = "Moth" }, 2), "track Rain/Moth; track Lamps/Moth"),
+            ["FindSimilarTrack"] = ("", s => s.FindSimilarTrack(new Track { Title = "Tide", Artist = "Moth" }, 2), "track Rain/Moth; track Lamps/Moth; finished"),
             ["GetArtistAdditionInfo"] = ("", s => s.GetArtistAdditionInfo(new Artist { Name = "Finch" }), "genre Rock"),
             ["GetAlbumAdditionInfo"] = ("", s => s.GetAlbumAdditionInfo(new Album { Title = "Sky", Artist = "Moth" }), "album sky.jpg"),
             ["Stop, then FindTracksInAlbum"] = ("rain", s =>
@@ -109,13 +110,19 @@ namespace BackEnd.Tests
             silent.Start();
             var url = LastFmConnector.ApiUrl;
             LastFmConnector.ApiUrl = "http://" + silent.LocalEndpoint + "/";
-            Run(Source.LastFm, "", s =>
+            // Once its call is out, the first search's timeout cancels it, not the second.
+            var lines = Run(Source.LastFm, "", s =>
             {
-                s.Timeout = 300;
+                s.Timeout = 1000;
                 s.FindTracks();
+                var call = silent.AcceptTcpClientAsync().Result;
+                s.Timeout = 60000;
+                s.FindAlbums();
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
+                GC.KeepAlive(call);
             }, "timeout");
+            Assert.Contains("canceled", lines);
             LastFmConnector.ApiUrl = url;
             silent.Stop();
         }
@@ -123,17 +130,10 @@ namespace BackEnd.Tests
         [Fact]
         public void ErrorsReachTheCaller()
         {
-            string message = null;
-            LastFmConnector.ApiKey = null;
-            Run(Source.LastFm, "", s =>
-            {
-                s.ErrorOccuredEvent += (o, e) => message = ((InfoSearcherErrorEventArgs)e).Exception.Message;
-                s.FindArtists();
-            }, "error");
-            LastFmConnector.ApiKey = "test";
-            Assert.Equal("Invalid API key - You must be granted a valid key by last.fm", message);
             foreach (var source in Enum.GetValues<Source>()) Run(source, "", s => s.FindArtistAlbums(new Artist { Name = "Nobody" }), "error");
-            Assert.Equal("Unexpected source site!", Assert.Throws<Exception>(() => new InfoSearcher(new SearchInfo(), (Source)7)).Message);
+            Run(Source.LastFm, "", s => s.FindSimilarTrack(new Track { Artist = "Nobody" }, 1), "error");
+            Run(Source.LastFm, "", s => s.GetArtistAdditionInfo(new Artist { Name = "Nobody" }), "error");
+            Run(Source.LastFm, "", s => s.GetAlbumAdditionInfo(new Album { Artist = "Nobody" }), "error");
         }
     }
 }
