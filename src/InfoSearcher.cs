@@ -386,7 +386,7 @@ namespace SolraVio
             {
                 try
                 {
-                    Connector.FindSimularTracks(track,maxcount, OnTrackFound);
+                    Connector.FindSimilarTracks(track,maxcount, OnTrackFound);
                     OnSearchFinishedEvent();
                 }
                 catch (Exception e)

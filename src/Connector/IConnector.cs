@@ -15,7 +15,7 @@ namespace SolraVio.Connector
         void FindTracksInAlbum(Album album, ConnectorResult result);
         void FindArtistAlbums(Artist artist, ConnectorResult result);
         void FindArtistTracks(Artist artist, ConnectorResult result);
-        void FindSimularTracks(Track track, int maxCount, Action<Track> trackFound);
+        void FindSimilarTracks(Track track, int maxCount, Action<Track> trackFound);
         void GetArtistAdditionInfo(Artist artist);
         void GetAlbumAdditionInfo(Album album);
     }

@@ -80,7 +80,7 @@ namespace SolraVio.Connector
             result.Fill(ByArtist(artist.Name, "song", artist.Name).Select(ToTrack).ToList());
         }
 
-        public void FindSimularTracks(Track track, int maxCount, Action<Track> trackFound)
+        public void FindSimilarTracks(Track track, int maxCount, Action<Track> trackFound)
         {
             foreach (var song in ByArtist(track.Artist, "song", track.Artist).Where(s => (string)s["trackName"] != track.Title).Take(maxCount))
             {

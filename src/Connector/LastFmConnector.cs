@@ -84,7 +84,7 @@ namespace SolraVio.Connector
             result.Fill(top["track"].Select(ToTrack).ToList(), (int)top["@attr"]["total"]);
         }
 
-        public void FindSimularTracks(Track track, int maxCount, Action<Track> trackFound)
+        public void FindSimilarTracks(Track track, int maxCount, Action<Track> trackFound)
         {
             foreach (var similar in Call("track.getSimilar", "artist", track.Artist, "track", track.Title, "limit", maxCount.ToString())["similartracks"]["track"])
             {

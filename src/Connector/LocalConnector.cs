@@ -90,7 +90,7 @@ namespace SolraVio.Connector
             result.Fill(Tracks(t => t.Artist == artist.Name));
         }
 
-        public void FindSimularTracks(Track track, int maxCount, Action<Track> trackFound)
+        public void FindSimilarTracks(Track track, int maxCount, Action<Track> trackFound)
         {
             foreach (var similar in Tracks(t => t.Artist == track.Artist && t.Title != track.Title).Take(maxCount))
             {
