@@ -181,7 +181,7 @@ namespace SolraVio
             {
                 try
                 {
-                    Connector.FindTracks(t => OnTrackFound(t), (int num) => OnTotalEntryFound(num));
+                    Connector.FindTracks(OnTrackFound, OnTotalEntryFound);
                     OnSearchFinishedEvent();
                 }
                 catch (Exception ex)
