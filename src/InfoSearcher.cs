@@ -176,7 +176,7 @@ namespace SolraVio
             // cancelled would cancel every later task at once. The connector must then be given
             // the new token, or it would keep watching the old one.
             var source = CancellationTokenSource = new CancellationTokenSource();
-            Connector.Token = CancellationTokenSource.Token;
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
                 try
@@ -212,7 +212,7 @@ namespace SolraVio
         public void FindAlbums()
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
-            Connector.Token = CancellationTokenSource.Token;
+            Connector.Token = source.Token;
 
             var T = Task.Factory.StartNew(() =>
             {
@@ -246,7 +246,7 @@ namespace SolraVio
         public void FindArtists()
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
-            Connector.Token = CancellationTokenSource.Token;
+            Connector.Token = source.Token;
             var T = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
