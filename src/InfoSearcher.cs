@@ -177,7 +177,7 @@ namespace SolraVio
             // the new token, or it would keep watching the old one.
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -200,7 +200,7 @@ namespace SolraVio
             // Timer is its own state, so it is held until it fires.
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -214,7 +214,7 @@ namespace SolraVio
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
 
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
 
@@ -234,7 +234,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -247,7 +247,7 @@ namespace SolraVio
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
 
@@ -265,7 +265,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -278,7 +278,7 @@ namespace SolraVio
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
 
@@ -302,7 +302,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -315,7 +315,7 @@ namespace SolraVio
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
                 try
@@ -337,7 +337,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -350,7 +350,7 @@ namespace SolraVio
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 var result = new ConnectorResult();
                 try
@@ -369,7 +369,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -382,7 +382,7 @@ namespace SolraVio
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -397,7 +397,7 @@ namespace SolraVio
 
             var t = new Timer((o) =>
             {
-                if(!T.IsCompleted)
+                if(!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -412,7 +412,7 @@ namespace SolraVio
             Connector.Token = source.Token;
             // No token is passed here, so the task still starts after a Stop. Stop only affects
             // work that checks Connector.Token.
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -427,7 +427,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
@@ -440,7 +440,7 @@ namespace SolraVio
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
-            var T = Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -455,7 +455,7 @@ namespace SolraVio
 
             var timeout = new Timer((o) =>
             {
-                if (!T.IsCompleted)
+                if (!task.IsCompleted)
                 {
                     source.Cancel();
                     OnTimeout();
