@@ -395,7 +395,7 @@ namespace SolraVio
                 }
             },CancellationTokenSource.Token);
 
-            var t = new Timer((o) =>
+            var timeout = new Timer((o) =>
             {
                 if(!task.IsCompleted)
                 {
@@ -403,7 +403,7 @@ namespace SolraVio
                     OnTimeout();
                 }
             });
-            t.Change(Timeout, -1);
+            timeout.Change(Timeout, -1);
         }
 
         public void GetArtistAdditionInfo(Artist Artist)
