@@ -274,7 +274,7 @@ namespace SolraVio
             timeout.Change(Timeout, -1);
         }
 
-        public void FindTracksInAlbum(Album Al)
+        public void FindTracksInAlbum(Album album)
         {
             var source = CancellationTokenSource = new CancellationTokenSource();
             Connector.Token = source.Token;
@@ -284,11 +284,11 @@ namespace SolraVio
 
                 try
                 {
-                    Connector.FindTracksInAlbum(Al, result);
+                    Connector.FindTracksInAlbum(album, result);
 
                     // The connector may fill in the album while finding its tracks, so the change
                     // is announced before the tracks are.
-                    OnAlbumInfoChange(Al);
+                    OnAlbumInfoChange(album);
 
                     OnTracksFound(result.Entries as List<Track>, result.TotalNumber);
 
